@@ -15,6 +15,7 @@ namespace AtlasPlatform
     {
         protected Dictionary<string, Action> _actions = new Dictionary<string, Action>();
         protected string _currentView;
+        private readonly GuardianClient _guardian = new GuardianClient("atlas-guardian");
         private readonly Dictionary<string, Button> _navButtons = new Dictionary<string, Button>();
         private readonly Border _content = new Border();
         private readonly StackPanel _insightsPanel = new StackPanel { Margin = new Thickness(16, 8, 16, 18) };
@@ -113,12 +114,17 @@ namespace AtlasPlatform
             if (_actions.TryGetValue(cmd, out action)) action();
         }
 
+        /// <summary>
+        /// Connects to Guardian when it runs; its commands reach OnGuardianCommand on the UI thread.
+        /// </summary>
         protected void ConnectToGuardian()
         {
+            _guardian.Connect(AppId, AppVer, cmd => Dispatcher.BeginInvoke(new Action(() => OnGuardianCommand(cmd))));
         }
 
         protected void SendHealthToGuardian(string[] pairs)
         {
+            _guardian.Send(pairs);
         }
 
         protected void CheckUpdateAsync()
