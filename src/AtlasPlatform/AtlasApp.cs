@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
@@ -127,8 +128,15 @@ namespace AtlasPlatform
             _guardian.Send(pairs);
         }
 
+        /// <summary>
+        /// Runs on a worker thread: tells the user on the UI thread when the update server has a
+        /// newer version.
+        /// </summary>
         protected void CheckUpdateAsync()
         {
+            string newer = UpdateCheck.FindNewerVersion(ConfigurationManager.AppSettings["UpdateUrl"], AppId, AppVer);
+            if (newer != null)
+                Dispatcher.BeginInvoke(new Action(() => MessageBox.Show(this, T("Version " + newer + " is available.", "มีเวอร์ชัน " + newer + " ให้ดาวน์โหลดแล้ว"), AppName, MessageBoxButton.OK, MessageBoxImage.Information)));
         }
 
         protected static string T(string en, string th)
