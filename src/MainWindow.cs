@@ -215,6 +215,7 @@ namespace AtlasPerformanceWpf
                 {
                     // Snapshot swap, _loaded and clearing _refreshing all happen on the UI thread,
                     // so views built afterwards never see a half-filled snapshot.
+                    next.OptimizeLog.AddRange(_snap.OptimizeLog);
                     _snap = next;
                     _loaded = true;
                     // _refreshing is only cleared here; if the dispatcher callback never ran,
@@ -463,7 +464,7 @@ namespace AtlasPerformanceWpf
                 Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
                 {
                     // Newest run's lines go to the top of the log. The refresh that follows
-                    // replaces _snap with a new snapshot whose log starts empty.
+                    // carries the log into its new snapshot.
                     _snap.OptimizeLog.InsertRange(0, logs);
                     _optimizing = false;
                     RefreshAsync("Optimize");
