@@ -641,6 +641,7 @@ namespace AtlasPerformanceWpf
                     list.Add(new ProcessInfo { Name = name, Id = p.Id, RamMb = ram, IsBrowser = browserNames.Any(w => name.ToLowerInvariant().Contains(w)) });
                 }
                 catch { }
+                finally { p.Dispose(); }
             }
             return list.OrderByDescending(x => x.RamMb).Take(30).ToList();
         }
