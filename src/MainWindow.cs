@@ -360,7 +360,7 @@ namespace AtlasPerformanceWpf
             g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             var left = new StackPanel();
-            left.Children.Add(new TextBlock { Text = _loaded ? _snap.MainCause : T("Checking performance...", "กำลังตรวจ Performance..."), FontSize = 26, FontWeight = FontWeights.Black, Foreground = Wx(), Margin = new Thickness(0, 0, 0, 6) });
+            left.Children.Add(new TextBlock { Text = _loaded ? _snap.MainCause : T("Checking performance...", "กำลังตรวจ Performance..."), FontSize = 26, FontWeight = FontWeights.Black, Foreground = PrimaryText(), Margin = new Thickness(0, 0, 0, 6) });
             left.Children.Add(new TextBlock { Text = _loaded ? _snap.MainReason : T("ATLAS Performance is reading CPU, RAM, startup, disk and browser memory.", "ATLAS Performance กำลังอ่าน CPU, RAM, Startup, Disk และ Browser RAM"), FontSize = 13, Foreground = B("#94a3b8"), TextWrapping = TextWrapping.Wrap });
             left.Children.Add(new TextBlock { Text = T("Safe action: ", "สิ่งที่ปลอดภัย: ") + (_snap.SafeAction ?? ""), FontSize = 12, FontWeight = FontWeights.Bold, Foreground = B(_snap.ScoreColor ?? "#38bdf8"), Margin = new Thickness(0, 12, 0, 0), TextWrapping = TextWrapping.Wrap });
             g.Children.Add(left);
@@ -664,7 +664,7 @@ namespace AtlasPerformanceWpf
         private UIElement TitleBlock(string title, string subtitle)
         {
             var sp = new StackPanel { Margin = new Thickness(0, 0, 0, 20) };
-            sp.Children.Add(new TextBlock { Text = title, FontSize = 26, FontWeight = FontWeights.Black, Foreground = Wx(), Margin = new Thickness(0, 0, 0, 5) });
+            sp.Children.Add(new TextBlock { Text = title, FontSize = 26, FontWeight = FontWeights.Black, Foreground = PrimaryText(), Margin = new Thickness(0, 0, 0, 5) });
             sp.Children.Add(new TextBlock { Text = subtitle, FontSize = 13, Foreground = B("#94a3b8"), TextWrapping = TextWrapping.Wrap });
             return sp;
         }
@@ -674,7 +674,7 @@ namespace AtlasPerformanceWpf
             var card = new System.Windows.Controls.Border { Width = 210, Background = B("#111827"), BorderBrush = B("#263244"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12), Padding = new Thickness(16), Margin = new Thickness(0, 0, 12, 12) };
             var sp = new StackPanel();
             sp.Children.Add(new TextBlock { Text = icon, FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 19, Foreground = B(color), Margin = new Thickness(0, 0, 0, 12) });
-            sp.Children.Add(new TextBlock { Text = value, FontSize = 25, FontWeight = FontWeights.Black, Foreground = Wx() });
+            sp.Children.Add(new TextBlock { Text = value, FontSize = 25, FontWeight = FontWeights.Black, Foreground = PrimaryText() });
             sp.Children.Add(new TextBlock { Text = label, FontSize = 11, Foreground = B("#64748b") });
             card.Child = sp;
             return card;
@@ -686,7 +686,7 @@ namespace AtlasPerformanceWpf
             var sp = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
             sp.Children.Add(new TextBlock { Text = icon, FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 22, Foreground = B(color), Width = 42, VerticalAlignment = System.Windows.VerticalAlignment.Center });
             var body2 = new StackPanel();
-            body2.Children.Add(new TextBlock { Text = title, FontSize = 14, FontWeight = FontWeights.Bold, Foreground = Wx(), TextWrapping = TextWrapping.Wrap });
+            body2.Children.Add(new TextBlock { Text = title, FontSize = 14, FontWeight = FontWeights.Bold, Foreground = PrimaryText(), TextWrapping = TextWrapping.Wrap });
             if (!string.IsNullOrWhiteSpace(body)) body2.Children.Add(new TextBlock { Text = body, FontSize = 12, Foreground = B("#94a3b8"), TextWrapping = TextWrapping.Wrap });
             sp.Children.Add(body2);
             card.Child = sp;

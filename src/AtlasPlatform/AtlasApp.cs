@@ -45,7 +45,7 @@ namespace AtlasPlatform
             var icon = BuildBrandIcon();
             icon.HorizontalAlignment = HorizontalAlignment.Left;
             brand.Children.Add(icon);
-            brand.Children.Add(new TextBlock { Text = AppName, FontSize = 16, FontWeight = FontWeights.Black, Foreground = Wx(), Margin = new Thickness(0, 12, 0, 2) });
+            brand.Children.Add(new TextBlock { Text = AppName, FontSize = 16, FontWeight = FontWeights.Black, Foreground = PrimaryText(), Margin = new Thickness(0, 12, 0, 2) });
             brand.Children.Add(new TextBlock { Text = "v" + AppVer, FontSize = 11, Foreground = B("#64748b") });
             DockPanel.SetDock(brand, Dock.Top);
             sidebar.Children.Add(brand);
@@ -90,7 +90,7 @@ namespace AtlasPlatform
                 bool selected = pair.Key == viewId;
                 pair.Value.Background = selected ? Ba("#38bdf8", 38) : Brushes.Transparent;
                 pair.Value.BorderBrush = selected ? Ba("#38bdf8", 112) : Brushes.Transparent;
-                pair.Value.Foreground = selected ? Wx() : B("#94a3b8");
+                pair.Value.Foreground = selected ? PrimaryText() : B("#94a3b8");
             }
             _insightsPanel.Children.Clear();
             _insightsPanel.Children.Add(new TextBlock { Text = "AI INSIGHTS", FontSize = 10, FontWeight = FontWeights.Bold, Foreground = B("#64748b"), Margin = new Thickness(0, 0, 0, 8) });
@@ -98,7 +98,7 @@ namespace AtlasPlatform
             {
                 var line = new DockPanel { Margin = new Thickness(0, 0, 0, 6) };
                 line.Children.Add(new TextBlock { Text = row[0], FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 13, Foreground = B(row[3]), Width = 24 });
-                var value = new TextBlock { Text = row[2], FontSize = 12, FontWeight = FontWeights.Bold, Foreground = Wx() };
+                var value = new TextBlock { Text = row[2], FontSize = 12, FontWeight = FontWeights.Bold, Foreground = PrimaryText() };
                 DockPanel.SetDock(value, Dock.Right);
                 line.Children.Add(value);
                 line.Children.Add(new TextBlock { Text = row[1], FontSize = 12, Foreground = B("#94a3b8") });
@@ -156,7 +156,7 @@ namespace AtlasPlatform
             return new SolidColorBrush(c);
         }
 
-        protected static SolidColorBrush Wx()
+        protected static SolidColorBrush PrimaryText()
         {
             return B("#f8fafc");
         }
