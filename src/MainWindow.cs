@@ -685,10 +685,10 @@ namespace AtlasPerformanceWpf
             var card = new System.Windows.Controls.Border { Background = B("#111827"), BorderBrush = Ba(color, 80), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12), Padding = new Thickness(16), Margin = new Thickness(0, 0, 0, 10) };
             var sp = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
             sp.Children.Add(new TextBlock { Text = icon, FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 22, Foreground = B(color), Width = 42, VerticalAlignment = System.Windows.VerticalAlignment.Center });
-            var body2 = new StackPanel();
-            body2.Children.Add(new TextBlock { Text = title, FontSize = 14, FontWeight = FontWeights.Bold, Foreground = PrimaryText(), TextWrapping = TextWrapping.Wrap });
-            if (!string.IsNullOrWhiteSpace(body)) body2.Children.Add(new TextBlock { Text = body, FontSize = 12, Foreground = B("#94a3b8"), TextWrapping = TextWrapping.Wrap });
-            sp.Children.Add(body2);
+            var textPanel = new StackPanel();
+            textPanel.Children.Add(new TextBlock { Text = title, FontSize = 14, FontWeight = FontWeights.Bold, Foreground = PrimaryText(), TextWrapping = TextWrapping.Wrap });
+            if (!string.IsNullOrWhiteSpace(body)) textPanel.Children.Add(new TextBlock { Text = body, FontSize = 12, Foreground = B("#94a3b8"), TextWrapping = TextWrapping.Wrap });
+            sp.Children.Add(textPanel);
             card.Child = sp;
             return card;
         }
