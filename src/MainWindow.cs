@@ -65,10 +65,10 @@ namespace AtlasPerformanceWpf
 
         protected override FrameworkElement BuildBrandIcon()
         {
-            var b = new System.Windows.Controls.Border { Width = 56, Height = 56, CornerRadius = new CornerRadius(16), Background = new LinearGradientBrush((Color)ColorConverter.ConvertFromString("#0ea5e9"), (Color)ColorConverter.ConvertFromString("#8b5cf6"), 135) };
+            var b = new Border { Width = 56, Height = 56, CornerRadius = new CornerRadius(16), Background = new LinearGradientBrush((Color)ColorConverter.ConvertFromString("#0ea5e9"), (Color)ColorConverter.ConvertFromString("#8b5cf6"), 135) };
             var g = new Grid();
-            g.Children.Add(new TextBlock { Text = "\uE115", FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 26, FontWeight = FontWeights.Bold, Foreground = Brushes.White, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new Thickness(0, -2, 0, 0) });
-            g.Children.Add(new TextBlock { Text = "AI", FontSize = 9, FontWeight = FontWeights.Black, Foreground = Brushes.White, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 7) });
+            g.Children.Add(new TextBlock { Text = "\uE115", FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 26, FontWeight = FontWeights.Bold, Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, -2, 0, 0) });
+            g.Children.Add(new TextBlock { Text = "AI", FontSize = 9, FontWeight = FontWeights.Black, Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 7) });
             b.Child = g;
             return b;
         }
@@ -104,12 +104,12 @@ namespace AtlasPerformanceWpf
                     // reference is needed.
                     object shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
                     if (shell == null) return;
-                    object sc = shell.GetType().InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { lnkPath });
-                    sc.GetType().InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { exe });
-                    sc.GetType().InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { dir });
-                    sc.GetType().InvokeMember("Description", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { "ATLAS Performance™ - AI Performance Optimizer" });
-                    sc.GetType().InvokeMember("IconLocation", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { iconLoc });
-                    sc.GetType().InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, sc, null);
+                    object sc = shell.GetType().InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { lnkPath });
+                    sc.GetType().InvokeMember("TargetPath", BindingFlags.SetProperty, null, sc, new object[] { exe });
+                    sc.GetType().InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, sc, new object[] { dir });
+                    sc.GetType().InvokeMember("Description", BindingFlags.SetProperty, null, sc, new object[] { "ATLAS Performance™ - AI Performance Optimizer" });
+                    sc.GetType().InvokeMember("IconLocation", BindingFlags.SetProperty, null, sc, new object[] { iconLoc });
+                    sc.GetType().InvokeMember("Save", BindingFlags.InvokeMethod, null, sc, null);
                 };
                 make(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "ATLAS Performance.lnk"));
                 string startDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), "Programs", "RenreTor ATLAS");
@@ -351,10 +351,10 @@ namespace AtlasPerformanceWpf
 
         private UIElement BuildHero()
         {
-            var card = new System.Windows.Controls.Border
+            var card = new Border
             {
-                Background = B("#111827"), BorderBrush = B("#263244"), BorderThickness = new System.Windows.Thickness(1),
-                CornerRadius = new System.Windows.CornerRadius(16), Padding = new Thickness(22), Margin = new Thickness(0, 0, 0, 18)
+                Background = B("#111827"), BorderBrush = B("#263244"), BorderThickness = new Thickness(1),
+                CornerRadius = new CornerRadius(16), Padding = new Thickness(22), Margin = new Thickness(0, 0, 0, 18)
             };
             var g = new Grid();
             g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -364,15 +364,15 @@ namespace AtlasPerformanceWpf
             left.Children.Add(new TextBlock { Text = _loaded ? _snap.MainReason : T("ATLAS Performance is reading CPU, RAM, startup, disk and browser memory.", "ATLAS Performance กำลังอ่าน CPU, RAM, Startup, Disk และ Browser RAM"), FontSize = 13, Foreground = B("#94a3b8"), TextWrapping = TextWrapping.Wrap });
             left.Children.Add(new TextBlock { Text = T("Safe action: ", "สิ่งที่ปลอดภัย: ") + (_snap.SafeAction ?? ""), FontSize = 12, FontWeight = FontWeights.Bold, Foreground = B(_snap.ScoreColor ?? "#38bdf8"), Margin = new Thickness(0, 12, 0, 0), TextWrapping = TextWrapping.Wrap });
             g.Children.Add(left);
-            var score = new System.Windows.Controls.Border
+            var score = new Border
             {
                 Width = 150, Height = 116, CornerRadius = new CornerRadius(16),
                 Background = Ba(ScoreColor(), 22), BorderBrush = Ba(ScoreColor(), 112), BorderThickness = new Thickness(1),
                 Margin = new Thickness(20, 0, 0, 0)
             };
-            var sp = new StackPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center };
-            sp.Children.Add(new TextBlock { Text = GetAiHealthScore().ToString(), FontSize = 42, FontWeight = FontWeights.Black, Foreground = B(ScoreColor()), HorizontalAlignment = System.Windows.HorizontalAlignment.Center });
-            sp.Children.Add(new TextBlock { Text = T("Performance", "Performance"), FontSize = 11, Foreground = B("#94a3b8"), HorizontalAlignment = System.Windows.HorizontalAlignment.Center });
+            var sp = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+            sp.Children.Add(new TextBlock { Text = GetAiHealthScore().ToString(), FontSize = 42, FontWeight = FontWeights.Black, Foreground = B(ScoreColor()), HorizontalAlignment = HorizontalAlignment.Center });
+            sp.Children.Add(new TextBlock { Text = T("Performance", "Performance"), FontSize = 11, Foreground = B("#94a3b8"), HorizontalAlignment = HorizontalAlignment.Center });
             score.Child = sp;
             Grid.SetColumn(score, 1);
             g.Children.Add(score);
@@ -659,7 +659,7 @@ namespace AtlasPerformanceWpf
             catch { }
         }
 
-        private System.Windows.Controls.StackPanel PageRoot() { return new StackPanel { Margin = new Thickness(28, 24, 28, 28) }; }
+        private StackPanel PageRoot() { return new StackPanel { Margin = new Thickness(28, 24, 28, 28) }; }
 
         private UIElement TitleBlock(string title, string subtitle)
         {
@@ -671,7 +671,7 @@ namespace AtlasPerformanceWpf
 
         private UIElement Metric(string icon, string label, string value, string color)
         {
-            var card = new System.Windows.Controls.Border { Width = 210, Background = B("#111827"), BorderBrush = B("#263244"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12), Padding = new Thickness(16), Margin = new Thickness(0, 0, 12, 12) };
+            var card = new Border { Width = 210, Background = B("#111827"), BorderBrush = B("#263244"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12), Padding = new Thickness(16), Margin = new Thickness(0, 0, 12, 12) };
             var sp = new StackPanel();
             sp.Children.Add(new TextBlock { Text = icon, FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 19, Foreground = B(color), Margin = new Thickness(0, 0, 0, 12) });
             sp.Children.Add(new TextBlock { Text = value, FontSize = 25, FontWeight = FontWeights.Black, Foreground = PrimaryText() });
@@ -682,9 +682,9 @@ namespace AtlasPerformanceWpf
 
         private UIElement GuideCard(string icon, string title, string body, string color)
         {
-            var card = new System.Windows.Controls.Border { Background = B("#111827"), BorderBrush = Ba(color, 80), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12), Padding = new Thickness(16), Margin = new Thickness(0, 0, 0, 10) };
-            var sp = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
-            sp.Children.Add(new TextBlock { Text = icon, FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 22, Foreground = B(color), Width = 42, VerticalAlignment = System.Windows.VerticalAlignment.Center });
+            var card = new Border { Background = B("#111827"), BorderBrush = Ba(color, 80), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12), Padding = new Thickness(16), Margin = new Thickness(0, 0, 0, 10) };
+            var sp = new StackPanel { Orientation = Orientation.Horizontal };
+            sp.Children.Add(new TextBlock { Text = icon, FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 22, Foreground = B(color), Width = 42, VerticalAlignment = VerticalAlignment.Center });
             var textPanel = new StackPanel();
             textPanel.Children.Add(new TextBlock { Text = title, FontSize = 14, FontWeight = FontWeights.Bold, Foreground = PrimaryText(), TextWrapping = TextWrapping.Wrap });
             if (!string.IsNullOrWhiteSpace(body)) textPanel.Children.Add(new TextBlock { Text = body, FontSize = 12, Foreground = B("#94a3b8"), TextWrapping = TextWrapping.Wrap });
@@ -695,7 +695,7 @@ namespace AtlasPerformanceWpf
 
         private UIElement ActionButton(string text, string color, Action action)
         {
-            var btn = new System.Windows.Controls.Button { Content = text, Background = Ba(color, 38), BorderBrush = Ba(color, 112), BorderThickness = new Thickness(1), Foreground = B(color), FontSize = 12, FontWeight = FontWeights.Bold, Height = 38, Padding = new Thickness(16, 0, 16, 0), Template = BtnTemplate(), Cursor = System.Windows.Input.Cursors.Hand, Margin = new Thickness(0, 0, 8, 8) };
+            var btn = new Button { Content = text, Background = Ba(color, 38), BorderBrush = Ba(color, 112), BorderThickness = new Thickness(1), Foreground = B(color), FontSize = 12, FontWeight = FontWeights.Bold, Height = 38, Padding = new Thickness(16, 0, 16, 0), Template = BtnTemplate(), Cursor = System.Windows.Input.Cursors.Hand, Margin = new Thickness(0, 0, 8, 8) };
             // A null action makes the button do nothing instead of throwing.
             btn.Click += (_, __) => { if (action != null) action(); };
             return btn;
